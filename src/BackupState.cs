@@ -1,0 +1,7 @@
+using System.Net.Http;
+using System.Text.Json;
+
+/// <summary>
+/// State of the backup service.
+/// </summary>
+internal enum BackupState { Idle, Ready, Running, Error }
