@@ -573,9 +573,9 @@ internal sealed class BackupTrayApp : IDisposable
     {
         byte[] buffer = new byte[81920];
         bool stalled = false;
-        await using (Stream httpStream = await resp.Content.ReadAsStreamAsync(ct))
+        using (Stream httpStream = await resp.Content.ReadAsStreamAsync(ct))
         {
-            await using FileStream fs = File.Create(savePath);
+            using FileStream fs = File.Create(savePath);
             while (true)
             {
                 using CancellationTokenSource readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
