@@ -752,6 +752,7 @@ internal sealed class BackupTrayApp : IDisposable
         }
         else
         {
+            StopTimer();
             SetState(BackupState.Idle, "nicht konfiguriert – Einstellungen öffnen");
         }
     }
