@@ -45,29 +45,49 @@ internal static class Priv
 }
 
 /// <summary>
-/// Starts a BackupTrayApp on its own STA thread with a message loop, as Program.Main does.
+/// Runs a BackupTrayApp on a UI thread with a message loop, as Program.Main does. Mono's
+/// WindowsFormsSynchronizationContext posts to the first UI thread of the process, so all hosts
+/// share one thread, and a test that ends the loop uses an IsolatedLoop.
 /// </summary>
 internal sealed class TrayHost : IDisposable
 {
-    private readonly Thread _thread;
-    private SynchronizationContext _ui;
+    private static readonly object StartLock = new object();
+    private static SynchronizationContext _uiContext;
 
-    public BackupTrayApp App { get; private set; }
+    public BackupTrayApp App { get; }
 
     public TrayHost()
     {
-        using var ready = new ManualResetEventSlim();
-        _thread = new Thread(() =>
+        EnsureUiThread();
+        App = Ui(() => new BackupTrayApp());
+    }
+
+    /// <summary>
+    /// Not a static initializer: Mono would make the new thread wait for it.
+    /// </summary>
+    private static void EnsureUiThread()
+    {
+        lock (StartLock)
         {
-            _ui = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(_ui);
-            App = new BackupTrayApp();
+            _uiContext ??= StartUiThread();
+        }
+    }
+
+    private static SynchronizationContext StartUiThread()
+    {
+        SynchronizationContext ui = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            ui = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
             ready.Set();
             Application.Run();
-        });
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
         ready.Wait();
+        return ui;
     }
 
     public BackupState State => Priv.Get<BackupState>(App, "_state");
@@ -79,23 +99,58 @@ internal sealed class TrayHost : IDisposable
     public T Ui<T>(Func<T> func)
     {
         T result = default;
-        _ui.Send(_ => result = func(), null);
+        _uiContext.Send(_ => result = func(), null);
         return result;
     }
 
-    public void Ui(Action action) => _ui.Send(_ => action(), null);
+    public void Ui(Action action) => _uiContext.Send(_ => action(), null);
 
     public void Click(string menuItem) => Ui(() => Priv.Get<ToolStripMenuItem>(App, menuItem).PerformClick());
 
-    public bool Ended(int timeoutMs) => _thread.Join(timeoutMs);
-
-    public void Dispose()
+    /// <summary>
+    /// Disposes the app and closes the windows it left open, which the app itself never does.
+    /// </summary>
+    public void Dispose() => Ui(() =>
     {
-        if (_thread.IsAlive)
+        App.Dispose();
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
-            Ui(() => Priv.Call(App, "ExitApp"));
-            _thread.Join(5000);
+            form.Close();
         }
+    });
+}
+
+/// <summary>
+/// Runs an app and its message loop as Program.Main does, in an AppDomain of its own: Mono keeps
+/// Windows Forms' UI thread in statics, so a loop that ends there leaves the shared one running.
+/// </summary>
+public sealed class IsolatedLoop : MarshalByRefObject
+{
+    /// <summary>
+    /// Clicks the menu item from the running loop; true when the loop then ended, with the app's
+    /// dispose flag.
+    /// </summary>
+    public static bool EndsAfterClicking(string menuItem, out int disposed)
+    {
+        AppDomain domain = AppDomain.CreateDomain("loop", null, AppDomain.CurrentDomain.SetupInformation);
+        var loop = (IsolatedLoop)domain.CreateInstanceAndUnwrap(typeof(IsolatedLoop).Assembly.FullName, typeof(IsolatedLoop).FullName);
+        return loop.Run(menuItem, out disposed);
+    }
+
+    public bool Run(string menuItem, out int disposed)
+    {
+        BackupTrayApp app = null;
+        var thread = new Thread(() =>
+        {
+            app = new BackupTrayApp();
+            SynchronizationContext.Current.Post(_ => Priv.Get<ToolStripMenuItem>(app, menuItem).PerformClick(), null);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        bool ended = thread.Join(5000);
+        disposed = Priv.Get<int>(app, "_disposed");
+        return ended;
     }
 }
 
@@ -120,6 +175,8 @@ internal sealed class Loopback : IDisposable
                 try { ctx = await _listener.GetContextAsync(); } catch { return; }
                 _ = Task.Run(async () =>
                 {
+                    // Mono's client may reuse a connection that its listener has closed.
+                    ctx.Response.KeepAlive = false;
                     try { await handler(ctx); } catch { }
                     try { ctx.Response.Close(); } catch { }
                 });
