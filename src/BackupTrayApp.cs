@@ -560,7 +560,9 @@ internal sealed class BackupTrayApp : IDisposable
         {
             return fallback;
         }
-        string candidate = Path.GetFileName(raw.Trim());
+        // On .NET Framework GetFileName throws for invalid path characters, so those names are
+        // turned into the empty candidate that gets the fallback.
+        string candidate = raw.IndexOfAny(Path.GetInvalidPathChars()) >= 0 ? "" : Path.GetFileName(raw.Trim());
         return ((string.IsNullOrWhiteSpace(candidate) || candidate == "." || candidate == ".." || candidate.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) ? fallback : candidate);
     }
 
