@@ -185,11 +185,16 @@ internal sealed class Loopback : IDisposable
     }
 
     /// <summary>
-    /// A server that sends the body as a backup file named fileName when the bearer token is
-    /// "secret", and 401 otherwise.
+    /// A backup endpoint that sends the body as a file named fileName when the bearer token is
+    /// "secret", 401 for another token and 404 for another path.
     /// </summary>
     public static Loopback Backup(byte[] body, string fileName = "backup_erp_2026-12-18.backup") => new Loopback(async ctx =>
     {
+        if (ctx.Request.Url.AbsolutePath != "/api/db/dbbackup.php")
+        {
+            ctx.Response.StatusCode = 404;
+            return;
+        }
         if (ctx.Request.Headers["Authorization"] != "Bearer secret")
         {
             ctx.Response.StatusCode = 401;
