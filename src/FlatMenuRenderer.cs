@@ -15,11 +15,7 @@ internal sealed class FlatMenuRenderer : ToolStripProfessionalRenderer
         e.Graphics.FillRectangle(brush, e.AffectedBounds);
     }
 
-    protected override void OnRenderImageMargin(ToolStripRenderEventArgs e)
-    {
-        using var brush = new SolidBrush(UiTheme.MenuBack);
-        e.Graphics.FillRectangle(brush, e.AffectedBounds);
-    }
+    protected override void OnRenderImageMargin(ToolStripRenderEventArgs e) => OnRenderToolStripBackground(e);
 
     protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e)
     {
