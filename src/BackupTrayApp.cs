@@ -569,35 +569,54 @@ internal sealed class BackupTrayApp : IDisposable
     /// <summary>
     /// Copies the body in 80 KB chunks and gives each read its own 15-second limit, so a slow but
     /// steady download may take any time while a silent connection is stopped. Returns false only
-    /// for a stall; shutdown cancellation propagates as an exception.
+    /// for a stall; shutdown cancellation and other errors propagate as exceptions, after the
+    /// partial file is deleted.
     /// </summary>
     private async Task<bool> DownloadWithStallDetectionAsync(HttpResponseMessage resp, string savePath, CancellationToken ct)
     {
         byte[] buffer = new byte[81920];
         bool stalled = false;
-        using (Stream httpStream = await resp.Content.ReadAsStreamAsync(ct))
+        bool created = false;
+        try
         {
-            using FileStream fs = File.Create(savePath);
-            while (true)
+            using (Stream httpStream = await resp.Content.ReadAsStreamAsync(ct))
             {
-                using CancellationTokenSource readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                readCts.CancelAfter(StallTimeout);
-                int n;
-                try
+                using FileStream fs = File.Create(savePath);
+                created = true;
+                while (true)
                 {
-                    n = await httpStream.ReadAsync(buffer, readCts.Token);
+                    using CancellationTokenSource readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    readCts.CancelAfter(StallTimeout);
+                    int n;
+                    try
+                    {
+                        n = await httpStream.ReadAsync(buffer, readCts.Token);
+                    }
+                    catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                    {
+                        stalled = true;
+                        break;
+                    }
+                    if (n == 0)
+                    {
+                        break;
+                    }
+                    await fs.WriteAsync(buffer.AsMemory(0, n), ct);
                 }
-                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-                {
-                    stalled = true;
-                    break;
-                }
-                if (n == 0)
-                {
-                    break;
-                }
-                await fs.WriteAsync(buffer.AsMemory(0, n), ct);
             }
+        }
+        catch when (created)
+        {
+            // A dropped connection, a failed write or shutdown leaves a partial file that
+            // CleanupOldBackups would count as a backup, so it is deleted before the error goes on.
+            try
+            {
+                File.Delete(savePath);
+            }
+            catch
+            {
+            }
+            throw;
         }
         // The check comes after both streams are closed, so the partial file is no longer open
         // when it is deleted.

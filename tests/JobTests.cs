@@ -212,12 +212,21 @@ public class JobTests
             await ctx.Response.OutputStream.FlushAsync();
             await Task.Delay(30000);
         });
+        using var dropped = new Loopback(async ctx =>
+        {
+            ctx.Response.AddHeader("Content-Disposition", "attachment; filename=\"backup_dropped.backup\"");
+            ctx.Response.ContentLength64 = 1000;
+            await ctx.Response.OutputStream.WriteAsync(new byte[100], 0, 100);
+            await ctx.Response.OutputStream.FlushAsync();
+            ctx.Response.Abort();
+        });
         using var host = new TrayHost();
         var cases = new[]
         {
             (denied.Url, "nicht autorisiert – Token prüfen"),
             (broken.Url, "Server-Fehler 500"),
             (stalled.Url, "Download hängt – abgebrochen"),
+            (dropped.Url, "Backup fehlgeschlagen"),
             ($"http://127.0.0.1:{Loopback.FreePort()}", "Server nicht erreichbar"),
         };
 
@@ -230,6 +239,7 @@ public class JobTests
         }
         Assert.Contains("Backup HTTP 500: pg_dump: error: connection failed", TestHome.LogText());
         Assert.False(File.Exists(Path.Combine(host.Config.BackupPath, "backup_partial.backup")));
+        Assert.False(File.Exists(Path.Combine(host.Config.BackupPath, "backup_dropped.backup")));
         Assert.True(host.Ui(() => Priv.Get<Timer>(host.App, "_blinkTimer").Enabled));
     }
 
