@@ -123,6 +123,11 @@ internal sealed class BackupTrayApp : IDisposable
     private DateTime? _nextBackup;
 
     /// <summary>
+    /// The one NextBackupLabelLoop, started by the first StartSchedule call.
+    /// </summary>
+    private Task _labelLoop;
+
+    /// <summary>
     /// Counts failed scheduled runs in a row; manual runs do not change it.
     /// </summary>
     private int _consecutiveFailures;
@@ -280,8 +285,8 @@ internal sealed class BackupTrayApp : IDisposable
         SetState(BackupState.Ready, BuildReadyText());
         ScheduleAt(NextOccurrence(DateTime.Now));
         // Refreshes the relative text such as "in 12 Min." once a minute, which the timer alone
-        // would leave stale.
-        _ = Task.Run(NextBackupLabelLoop);
+        // would leave stale. Later calls keep the running loop.
+        _labelLoop ??= Task.Run(NextBackupLabelLoop);
     }
 
     private TimeSpan ParseBackupTimeOfDay()
