@@ -769,8 +769,9 @@ internal sealed class BackupTrayApp : IDisposable
         {
             AutoStart.Apply(_cfg.AutoStartWithWindows);
         }
-        catch
+        catch (Exception ex)
         {
+            Log.Error("Autostart: " + ex.Message);
         }
         if (!string.IsNullOrWhiteSpace(_cfg.Token) && !string.IsNullOrWhiteSpace(_cfg.ServerUrl))
         {
