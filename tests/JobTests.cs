@@ -178,7 +178,9 @@ public class JobTests
     {
         using var server = Loopback.Backup(new byte[] { 1, 2, 3 });
         BackupConfig cfg = Configured(server.Url);
-        cfg.BackupTimeOfDay = "00:15";
+        // A grid point about ten minutes ahead keeps the label off "gleich" after the run.
+        string at = DateTime.Now.AddMinutes(10).ToString("HH:mm");
+        cfg.BackupTimeOfDay = at;
         cfg.BackupIntervalHours = 0.5;
         TestHome.Reset(cfg);
         using var host = new TrayHost();
@@ -190,7 +192,7 @@ public class JobTests
         Priv.WaitFor(() => host.Ui(() => Priv.Get<ToolStripMenuItem>(host.App, "_miNextBackup").Text) != "Nächstes Backup: gleich");
         DateTime next = Priv.Get<DateTime?>(host.App, "_nextBackup").Value;
         Assert.InRange(next, DateTime.Now, DateTime.Now.AddMinutes(30));
-        Assert.Equal(15, next.Minute % 30);
+        Assert.Equal(at, next.ToString("HH:mm"));
     }
 
     [Fact]
