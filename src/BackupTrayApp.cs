@@ -154,7 +154,7 @@ internal sealed class BackupTrayApp : IDisposable
         };
         // If the constructor runs before a WinForms context exists, a new one is created for
         // posting UI work.
-        _ui = (SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
+        _ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         _cfg = BackupConfig.Load();
         try
         {
@@ -220,7 +220,7 @@ internal sealed class BackupTrayApp : IDisposable
         {
             ExitApp();
         };
-        _menu.Items.AddRange(new ToolStripItem[11]
+        _menu.Items.AddRange(new ToolStripItem[]
         {
             _miStatus,
             _miNextBackup,
@@ -259,7 +259,7 @@ internal sealed class BackupTrayApp : IDisposable
             }
             if (state == BackupState.Error)
             {
-                _tray.Icon = (_blinkOn ? _icons.Red : _icons.RedDim);
+                _tray.Icon = _blinkOn ? _icons.Red : _icons.RedDim;
             }
         };
         Log.Info("ERP DB Backup gestartet.");
@@ -324,7 +324,7 @@ internal sealed class BackupTrayApp : IDisposable
             }
             // Zero wait: if a manual backup holds the gate, the scheduled run is retried five
             // minutes later and not skipped.
-            if (!(await _backupGate.WaitAsync(0)))
+            if (!await _backupGate.WaitAsync(0))
             {
                 ScheduleAt(DateTime.Now.AddMinutes(5.0));
                 return;
@@ -359,7 +359,7 @@ internal sealed class BackupTrayApp : IDisposable
                     // failure gives 10 min, 2 give 20, 3 give 40, 4 give 80, 5 give 160, 6 give
                     // 320, and 7 would give 640 min but is cut to 360. The exponent is limited to
                     // 8 so the double stays small before the cap.
-                    int delayMs = (int)Math.Min(MaxBackoffMs, (double)BaseRetryMs * Math.Pow(2.0, Math.Min(failures - 1, 8)));
+                    int delayMs = (int)Math.Min(MaxBackoffMs, BaseRetryMs * Math.Pow(2.0, Math.Min(failures - 1, 8)));
                     DateTime next = DateTime.Now.AddMilliseconds(delayMs);
                     Log.Info($"{failures} Fehlversuch(e) in Folge – nächster Versuch um {next:dd.MM. HH:mm} Uhr (Backoff, Server wird geschont).");
                     ScheduleAt(next);
@@ -420,12 +420,13 @@ internal sealed class BackupTrayApp : IDisposable
     /// </summary>
     private void RefreshNextBackupLabel()
     {
-        DateTime? nextBackup = _nextBackup;
-        if (nextBackup.HasValue)
+        if (_nextBackup is DateTime value)
         {
-            DateTime value = nextBackup.GetValueOrDefault();
             TimeSpan remaining = value - DateTime.Now;
-            string delta = ((!(remaining.TotalMinutes < 1.0)) ? ((!(remaining.TotalMinutes < 60.0)) ? ((!(value.Date == DateTime.Now.Date)) ? $"am {value:dd.MM.} um {value:HH:mm} Uhr" : $"um {value:HH:mm} Uhr") : $"in {(int)remaining.TotalMinutes} Min.") : "gleich");
+            string delta = remaining.TotalMinutes < 1.0 ? "gleich"
+                : remaining.TotalMinutes < 60.0 ? $"in {(int)remaining.TotalMinutes} Min."
+                : value.Date == DateTime.Now.Date ? $"um {value:HH:mm} Uhr"
+                : $"am {value:dd.MM.} um {value:HH:mm} Uhr";
             _miNextBackup.Text = "Nächstes Backup: " + delta;
         }
     }
@@ -568,7 +569,7 @@ internal sealed class BackupTrayApp : IDisposable
         // On .NET Framework GetFileName throws for invalid path characters, so those names are
         // turned into the empty candidate that gets the fallback.
         string candidate = raw.IndexOfAny(Path.GetInvalidPathChars()) >= 0 ? "" : Path.GetFileName(raw.Trim());
-        return ((string.IsNullOrWhiteSpace(candidate) || candidate == "." || candidate == ".." || candidate.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) ? fallback : candidate);
+        return string.IsNullOrWhiteSpace(candidate) || candidate == "." || candidate == ".." || candidate.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ? fallback : candidate;
     }
 
     /// <summary>
@@ -682,7 +683,7 @@ internal sealed class BackupTrayApp : IDisposable
         _ = Task.Run(async delegate
         {
             // If a backup is already running, a balloon tells the user and the request is dropped.
-            if (!(await _backupGate.WaitAsync(0)))
+            if (!await _backupGate.WaitAsync(0))
             {
                 RunOnUi(delegate
                 {
