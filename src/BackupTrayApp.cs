@@ -329,10 +329,10 @@ internal sealed class BackupTrayApp : IDisposable
                 ScheduleAt(DateTime.Now.AddMinutes(5.0));
                 return;
             }
-            bool flag;
+            bool ok;
             try
             {
-                flag = await RunBackupAsync(_cts.Token);
+                ok = await RunBackupAsync(_cts.Token);
             }
             finally
             {
@@ -346,7 +346,7 @@ internal sealed class BackupTrayApp : IDisposable
                 int failures;
                 lock (_sync)
                 {
-                    _consecutiveFailures = (flag ? 0 : (_consecutiveFailures + 1));
+                    _consecutiveFailures = ok ? 0 : _consecutiveFailures + 1;
                     failures = _consecutiveFailures;
                 }
                 if (failures == 0)
@@ -658,12 +658,12 @@ internal sealed class BackupTrayApp : IDisposable
         }
         try
         {
-            FileInfo[] item = (from f in new DirectoryInfo(_cfg.BackupPath).GetFiles("backup_*")
+            FileInfo[] backups = (from f in new DirectoryInfo(_cfg.BackupPath).GetFiles("backup_*")
                                orderby f.LastWriteTime descending
                                select f).ToArray();
-            for (int i = maxBackupsToKeep; i < item.Length; i++)
+            for (int i = maxBackupsToKeep; i < backups.Length; i++)
             {
-                FileInfo fileInfo = item[i];
+                FileInfo fileInfo = backups[i];
                 fileInfo.Delete();
                 Log.Info("Altes Backup gelöscht: " + fileInfo.Name);
             }
