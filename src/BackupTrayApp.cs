@@ -385,11 +385,11 @@ internal sealed class BackupTrayApp : IDisposable
         lock (_sync)
         {
             StopTimerUnlocked();
-            // Period -1 makes the timer fire once; each run schedules the next itself.
+            // An infinite period makes the timer fire once; each run schedules the next itself.
             _backupTimer = new System.Threading.Timer(delegate
             {
                 RunScheduledBackup();
-            }, null, dueMs, -1);
+            }, null, dueMs, Timeout.Infinite);
         }
     }
 
@@ -875,14 +875,14 @@ internal sealed class BackupTrayApp : IDisposable
     }
 
     /// <summary>
-    /// The caller must hold _sync. Change(-1, -1) stops a pending callback before the timer is
-    /// disposed.
+    /// The caller must hold _sync. Change with infinite times stops a pending callback before the
+    /// timer is disposed.
     /// </summary>
     private void StopTimerUnlocked()
     {
         try
         {
-            _backupTimer?.Change(-1, -1);
+            _backupTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             _backupTimer?.Dispose();
         }
         catch
