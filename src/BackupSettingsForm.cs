@@ -28,18 +28,18 @@ internal sealed class BackupSettingsForm : Form
     /// </summary>
     private readonly BackupTrayApp _app;
 
-    private readonly TextBox _tbServer = new() { };
-    private readonly TextBox _tbToken = new() { };
-    private readonly TextBox _tbPath = new() { };
-    private readonly DateTimePicker _dtTime = new() { };
-    private readonly NumericUpDown _numInterval = new() { };
-    private readonly NumericUpDown _numMaxKeep = new() { };
-    private readonly CheckBox _cbAutostart = new() { };
-    private readonly Button _btnBrowse = new() { };
-    private readonly Button _btnTest = new() { };
-    private readonly Button _btnSave = new() { };
-    private readonly Button _btnClose = new() { };
-    private readonly Label _lblResult = new() { };
+    private readonly TextBox _tbServer = new();
+    private readonly TextBox _tbToken = new();
+    private readonly TextBox _tbPath = new();
+    private readonly DateTimePicker _dtTime = new();
+    private readonly NumericUpDown _numInterval = new();
+    private readonly NumericUpDown _numMaxKeep = new();
+    private readonly CheckBox _cbAutostart = new();
+    private readonly Button _btnBrowse = new();
+    private readonly Button _btnTest = new();
+    private readonly Button _btnSave = new();
+    private readonly Button _btnClose = new();
+    private readonly Label _lblResult = new();
 
     public BackupSettingsForm(BackupConfig cfg, BackupTrayApp app)
     {

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-
 /// <summary>
 /// State of the backup service.
 /// </summary>
