@@ -464,7 +464,7 @@ internal sealed class BackupTrayApp : IDisposable
             }
             finally
             {
-                connectCts?.Dispose();
+                connectCts.Dispose();
             }
 
             try
@@ -479,14 +479,14 @@ internal sealed class BackupTrayApp : IDisposable
                 {
                     // A new linked source gives the error body its own 15-second limit, so a
                     // hanging body cannot block the run.
-                    connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    CancellationTokenSource bodyCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     try
                     {
-                        connectCts.CancelAfter(StallTimeout);
+                        bodyCts.CancelAfter(StallTimeout);
                         string body;
                         try
                         {
-                            body = await resp.Content.ReadAsStringAsync(connectCts.Token);
+                            body = await resp.Content.ReadAsStringAsync(bodyCts.Token);
                         }
                         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                         {
@@ -500,7 +500,7 @@ internal sealed class BackupTrayApp : IDisposable
                     }
                     finally
                     {
-                        connectCts?.Dispose();
+                        bodyCts.Dispose();
                     }
                 }
                 // The encoded filename* form takes precedence over the plain filename, whose
@@ -526,7 +526,7 @@ internal sealed class BackupTrayApp : IDisposable
             }
             finally
             {
-                resp?.Dispose();
+                resp.Dispose();
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
