@@ -659,8 +659,8 @@ internal sealed class BackupTrayApp : IDisposable
         try
         {
             FileInfo[] backups = (from f in new DirectoryInfo(_cfg.BackupPath).GetFiles("backup_*")
-                               orderby f.LastWriteTime descending
-                               select f).ToArray();
+                                  orderby f.LastWriteTime descending
+                                  select f).ToArray();
             for (int i = maxBackupsToKeep; i < backups.Length; i++)
             {
                 FileInfo fileInfo = backups[i];
